@@ -26,7 +26,6 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
     }
 
@@ -63,7 +62,7 @@ namespace BepInEx.Bootstrap
     public static class Chainloader
     {
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
-        public static GameObject ManagerObject { get; private set; }
+        private static GameObject ManagerObject;
 
         public static void LoadPlugins(params Assembly[] assemblies)
         {
@@ -72,7 +71,7 @@ namespace BepInEx.Bootstrap
             {
                 var meta = type.GetCustomAttribute<BepInPlugin>();
                 if (meta == null || PluginInfos.ContainsKey(meta.GUID)) continue;
-                var info = new PluginInfo { Metadata = meta };
+                var info = new PluginInfo();
                 PluginInfos[meta.GUID] = info;
                 info.Instance = (BaseUnityPlugin)ManagerObject.AddComponent(type);
             }

@@ -60,7 +60,6 @@ namespace Unity.Netcode
         private readonly byte[] buffer;
         private int position;
         public FastBufferWriter(int size, Allocator allocator) { buffer = new byte[size]; }
-        public int Length => position;
         public unsafe void WriteValueSafe<T>(ref T value) where T : unmanaged
         {
             if (position + sizeof(T) > buffer.Length) throw new OverflowException("Writing past the end of the buffer");
@@ -76,7 +75,6 @@ namespace Unity.Netcode
         private readonly byte[] data;
         private int position;
         public FastBufferReader(byte[] buffer, Allocator allocator) { data = buffer; }
-        public int Length => data.Length;
         public bool TryBeginRead(int bytes) => position + bytes <= data.Length;
         public unsafe void ReadValueSafe<T>(out T value) where T : unmanaged
         {

@@ -75,7 +75,6 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        public bool enabled { get; set; } = true;
         public Material[] sharedMaterials = new Material[0];
         public Material sharedMaterial { get => sharedMaterials.Length > 0 ? sharedMaterials[0] : null; set => sharedMaterials = new[] { value }; }
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
