@@ -30,7 +30,6 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object
         {
-            if (original is Material m) return (T)(Object)new Material(m);
             GameObject source = original as GameObject ?? ((Component)(Object)original).gameObject;
             GameObject clone = source.CloneTree(null);
             clone.name = source.name + "(Clone)";
@@ -41,7 +40,7 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             T clone = Instantiate(original);
-            Transform t = clone as Transform ?? (clone as GameObject)?.transform ?? ((Component)(Object)clone).transform;
+            Transform t = (clone as GameObject)?.transform ?? ((Component)(Object)clone).transform;
             t.position = position; t.rotation = rotation;
             return clone;
         }
