@@ -56,6 +56,9 @@ public static class Program
         return go;
     }
 
+    /// <summary>The blood drops now in the air or lying where they landed.</summary>
+    public static GameObject[] Drops() => GameObject.Find("Bradano_BloodAshPool")?.GetComponentsInChildren<MeshRenderer>().Select(r => r.gameObject).ToArray() ?? new GameObject[0];
+
     public static void Main()
     {
         LoadPlugins();
@@ -72,9 +75,9 @@ public static class Program
         DeadBodyInfo body = victim.deadBody;
         Console.WriteLine($"Body: cause {body.causeOfDeath}, spine kicked back at {body.bodyParts[5].velocity}, mass {body.bodyParts[5].mass}");
         Console.WriteLine($"Blood mist particles: {UnityEngine.Object.FindObjectsOfType<ParticleSystem>().Sum(p => p.particleCount)}");
-        Console.WriteLine($"Blood drops in the air: {GameObject.Find("Bradano_BloodAshPool")?.GetComponentsInChildren<MeshRenderer>().Length ?? 0}");
+        Console.WriteLine($"Blood drops in the air: {Drops().Length}");
         Engine.Run(2f);
-        Console.WriteLine($"Drops landed or still falling 2 s later: {GameObject.Find("Bradano_BloodAshPool")?.GetComponentsInChildren<MeshRenderer>().Length ?? 0}");
+        Console.WriteLine($"Drops landed or still falling 2 s later: {Drops().Length}");
         Console.WriteLine($"Gib pieces (gibs are for blasts only): {GameObject.Find("Y4NGZCompany_BloodFXGibs")?.transform.childCount ?? 0}");
     }
 }

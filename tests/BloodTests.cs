@@ -131,32 +131,32 @@ public class BloodTests
         ParticleSystem light = GameObject.Find("Bradano_BloodMistLight").GetComponent<ParticleSystem>();
         ParticleSystem heavy = GameObject.Find("Bradano_BloodMistHeavy").GetComponent<ParticleSystem>();
         int lightBefore = light.particleCount - 3, heavyBefore = heavy.particleCount;
-        Assert.Equal(22, Host.Drops().Length);
-        Assert.All(Host.Drops(), d => Assert.InRange(d.transform.position.y, 1.04f, 1.26f));
+        Assert.Equal(22, Program.Drops().Length);
+        Assert.All(Program.Drops(), d => Assert.InRange(d.transform.position.y, 1.04f, 1.26f));
         Assert.False(light.main.loop);
         Assert.False(light.emission.enabled);
 
         victim.DamagePlayer(100, CauseOfDeath.Gunshots, Vector3.zero);
         Assert.Equal(heavyBefore + 9, heavy.particleCount);
-        Assert.Equal(22 + 36, Host.Drops().Length);
+        Assert.Equal(22 + 36, Program.Drops().Length);
         Vector3 chest = victim.transform.position + Vector3.up * 1.15f;
-        float spread = Host.Drops().Average(d => Vector3.Distance(d.transform.position, chest));
-        float scale = Host.Drops().Max(d => d.transform.localScale.x);
+        float spread = Program.Drops().Average(d => Vector3.Distance(d.transform.position, chest));
+        float scale = Program.Drops().Max(d => d.transform.localScale.x);
         Engine.Run(0.3f);
-        Assert.True(Host.Drops().Average(d => Vector3.Distance(d.transform.position, chest)) > spread + 0.2f);
+        Assert.True(Program.Drops().Average(d => Vector3.Distance(d.transform.position, chest)) > spread + 0.2f);
         Engine.Run(6f);
-        Assert.Contains(Host.Drops(), d => Mathf.Abs(d.transform.position.y - 0.014f) < 1e-4f);
-        Assert.True(Host.Drops().Max(d => d.transform.localScale.x) < scale);
+        Assert.Contains(Program.Drops(), d => Mathf.Abs(d.transform.position.y - 0.014f) < 1e-4f);
+        Assert.True(Program.Drops().Max(d => d.transform.localScale.x) < scale);
         Engine.Run(8.3f);
-        Assert.Empty(Host.Drops());
+        Assert.Empty(Program.Drops());
         Assert.Equal(lightBefore + 3, light.particleCount);
 
         PlayerControllerB hurt = round.allPlayerScripts[0];
         hurt.DamagePlayer(10, CauseOfDeath.Unknown, Vector3.zero);
-        Assert.Empty(Host.Drops());
+        Assert.Empty(Program.Drops());
         Host.Spawn<Turret>(new Vector3(30f, 0f, 0f)).turretMode = TurretMode.Firing;
         hurt.DamagePlayer(10, CauseOfDeath.Unknown, Vector3.forward);
-        Assert.Equal(22, Host.Drops().Length);
+        Assert.Equal(22, Program.Drops().Length);
         Assert.Equal(lightBefore + 6, light.particleCount);
     }
 }

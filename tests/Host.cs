@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -45,6 +44,4 @@ public static class Host
         go.transform.position = position;
         return go.AddComponent<T>();
     }
-
-    public static GameObject[] Drops() => GameObject.Find("Bradano_BloodAshPool")?.GetComponentsInChildren<MeshRenderer>().Select(r => r.gameObject).ToArray() ?? new GameObject[0];
 }
