@@ -40,7 +40,7 @@ namespace BepInEx
         {
             var meta = GetType().GetCustomAttribute<BepInPlugin>();
             Logger = new ManualLogSource(meta.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"));
         }
         protected ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
@@ -109,7 +109,7 @@ namespace BepInEx.Configuration
     {
         private readonly Dictionary<ConfigDefinition, ConfigEntryBase> entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
         public string ConfigFilePath { get; }
-        public ConfigFile(string configPath, bool saveOnInit) { ConfigFilePath = configPath; if (saveOnInit) Save(); }
+        public ConfigFile(string configPath) { ConfigFilePath = configPath; }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description = null)
         {
