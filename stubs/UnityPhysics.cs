@@ -30,6 +30,7 @@ namespace UnityEngine
         public bool isTrigger;
         public LayerMask excludeLayers;
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
+        internal Vector3 World(Vector3 local) => transform.position + transform.rotation * Vector3.Scale(local, transform.localScale);
         // Distance along a unit ray to where it enters this collider; a ray starting inside misses.
         internal virtual bool Cast(Vector3 origin, Vector3 dir, out float distance, out Vector3 normal) { distance = 0f; normal = Vector3.zero; return false; }
     }
@@ -38,7 +39,7 @@ namespace UnityEngine
     {
         public Vector3 center, size = Vector3.one;
         private Vector3 Half => Vector3.Scale(size, transform.localScale) * 0.5f;
-        private Vector3 WorldCenter => transform.position + transform.rotation * Vector3.Scale(center, transform.localScale);
+        private Vector3 WorldCenter => World(center);
         public override Bounds bounds
         {
             get
@@ -73,7 +74,7 @@ namespace UnityEngine
         public Vector3 center;
         public float radius = 0.5f;
         private float WorldRadius => radius * Mathf.Max(transform.localScale.x, Mathf.Max(transform.localScale.y, transform.localScale.z));
-        private Vector3 WorldCenter => transform.position + transform.rotation * Vector3.Scale(center, transform.localScale);
+        private Vector3 WorldCenter => World(center);
         public override Bounds bounds => new Bounds(WorldCenter, Vector3.one * (2f * WorldRadius));
         internal override bool Cast(Vector3 origin, Vector3 dir, out float distance, out Vector3 normal)
         {
