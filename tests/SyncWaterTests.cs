@@ -26,6 +26,16 @@ public class SyncWaterTests
         return w;
     }
 
+    /// <summary>A water trigger whose box is 4 m high, so its surface is 2 m above its centre.</summary>
+    private static QuicksandTrigger Water(Vector3 at, float width)
+    {
+        var trigger = Host.Spawn<QuicksandTrigger>(at);
+        trigger.isWater = true;
+        var box = trigger.gameObject.AddComponent<BoxCollider>();
+        box.isTrigger = true; box.size = new Vector3(width, 4f, width);
+        return trigger;
+    }
+
     [Fact]
     public void The_host_sends_moved_bodies_at_most_every_0_12_s()
     {
@@ -88,10 +98,7 @@ public class SyncWaterTests
     public void Bodies_in_water_are_set_up_to_float()
     {
         Host.Level();
-        var water = Host.Spawn<QuicksandTrigger>(new Vector3(100f, 0f, 0f));
-        water.isWater = true;
-        var box = water.gameObject.AddComponent<BoxCollider>();
-        box.isTrigger = true; box.size = new Vector3(10f, 4f, 10f);
+        BoxCollider box = Water(new Vector3(100f, 0f, 0f), 10f).GetComponent<BoxCollider>();
         PlayerControllerB swimmer = Host.Player(new Vector3(100f, 0f, 0f)), held = Host.Player(new Vector3(102f, 0f, 0f));
         swimmer.KillPlayer(Vector3.zero, true, CauseOfDeath.Unknown);
         held.KillPlayer(Vector3.zero, true, CauseOfDeath.Unknown);
@@ -117,16 +124,9 @@ public class SyncWaterTests
         PlayerControllerB swimmer = Host.Player(new Vector3(100f, 0f, 0f));
         swimmer.KillPlayer(Vector3.zero, true, CauseOfDeath.Unknown);
         Engine.Step();
-        QuicksandTrigger Water(Vector3 at)
-        {
-            var trigger = Host.Spawn<QuicksandTrigger>(at);
-            trigger.isWater = true;
-            trigger.gameObject.AddComponent<BoxCollider>().size = new Vector3(10f, 4f, 10f);
-            return trigger;
-        }
-        Water(new Vector3(-100f, 0f, 0f));
+        Water(new Vector3(-100f, 0f, 0f), 10f);
         Assert.False(Plugin.BodySyncPatch.IsBodyInWater(swimmer.deadBody));
-        QuicksandTrigger water = Water(new Vector3(100f, 0f, 0f));
+        QuicksandTrigger water = Water(new Vector3(100f, 0f, 0f), 10f);
         Assert.False(Plugin.BodySyncPatch.IsBodyInWater(swimmer.deadBody));
         water.OnTriggerStay(null);
         Assert.True(Plugin.BodySyncPatch.IsBodyInWater(swimmer.deadBody));
@@ -136,9 +136,7 @@ public class SyncWaterTests
     public void Gibs_float_in_water_and_moving_players_nudge_them()
     {
         StartOfRound round = Host.Level();
-        var water = Host.Spawn<QuicksandTrigger>(new Vector3(-6f, 0f, 0f));
-        water.isWater = true;
-        water.gameObject.AddComponent<BoxCollider>().size = new Vector3(4f, 4f, 4f);
+        Water(new Vector3(-6f, 0f, 0f), 4f);
         round.allPlayerScripts[1].KillPlayer(Vector3.zero, true, CauseOfDeath.Blast);
         Engine.Step();
         var pieces = new List<Rigidbody>(GameObject.Find("Y4NGZCompany_BloodFXGibs").GetComponentsInChildren<Rigidbody>());
