@@ -14,19 +14,20 @@ public static class Program
 {
     public static void LoadPlugins() => Chainloader.LoadPlugins(typeof(BloodVFXTweaks.Plugin).Assembly, typeof(BloodFXPlugin).Assembly);
 
-    /// <summary>A new level: a round with players 0 (the local owner) and 1 at the origin, a floor,
-    /// a wall 3 m ahead of player 1, an inactive blood decal and an inactive jetpack prefab.</summary>
-    public static StartOfRound BuildLevel(int players = 2)
+    /// <summary>A new level: a round with players 0 (the local owner) and 1 at the origin, two more
+    /// slots that no one has joined and the host owns, a floor, a wall 3 m ahead of player 1, an
+    /// inactive blood decal and an inactive jetpack prefab.</summary>
+    public static StartOfRound BuildLevel(int players = 2, int slots = 4)
     {
         Engine.LoadLevel();
         var round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
         round.spectateCamera = new GameObject("SpectateCamera").AddComponent<Camera>();
         round.spectateCamera.enabled = false;
-        round.allPlayerScripts = new PlayerControllerB[players];
-        for (int i = 0; i < players; i++)
+        round.allPlayerScripts = new PlayerControllerB[slots];
+        for (int i = 0; i < slots; i++)
         {
             var p = new GameObject("Player" + i).AddComponent<PlayerControllerB>();
-            p.playerClientId = (ulong)i; p.IsOwner = i == 0; p.playersManager = round;
+            p.playerClientId = (ulong)i; p.IsOwner = i == 0 || i >= players; p.isPlayerControlled = i < players; p.playersManager = round;
             p.thisController = p.gameObject.AddComponent<CharacterController>();
             p.transform.position = new Vector3(-6f * i, 0f, 0f);
             round.allPlayerScripts[i] = p;

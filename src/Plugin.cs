@@ -522,8 +522,8 @@ namespace BloodVFXTweaks
             private static void Tick(PlayerControllerB __instance)
             {
                 // Same owner guard as TickKick, so drops advance once per frame rather than once
-                // per player.
-                if (__instance == null || !__instance.IsOwner || Pool.Count == 0) return;
+                // per player or unused slot.
+                if (__instance == null || !__instance.IsOwner || !__instance.isPlayerControlled && !__instance.isPlayerDead || Pool.Count == 0) return;
                 float dt = Time.deltaTime;
                 float worldTime = Time.time;
                 int mask = StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : -1;
@@ -801,8 +801,9 @@ namespace BloodVFXTweaks
             private static void TickKick(PlayerControllerB __instance)
             {
                 // LateUpdate runs for every player object. The owner check makes this body run
-                // once per frame, on the local player only.
-                if (!__instance.IsOwner || StartOfRound.Instance?.allPlayerScripts == null) return;
+                // once per frame, on the local player only: a host also owns the unused slots,
+                // which are neither controlled nor dead.
+                if (!__instance.IsOwner || !__instance.isPlayerControlled && !__instance.isPlayerDead || StartOfRound.Instance?.allPlayerScripts == null) return;
                 // Floored so the division at 727 never uses a zero frame time.
                 float dt = Mathf.Max(Time.deltaTime, 0.001f);
                 DeadBodyInfo[] bodies = BodySyncPatch.GetCachedBodies();
@@ -1163,9 +1164,9 @@ namespace BloodVFXTweaks
             [HarmonyPatch(typeof(PlayerControllerB), "Update"), HarmonyPostfix]
             private static void UpdateSync(PlayerControllerB __instance)
             {
-                // The owner guard runs gibs and sync once per frame instead of once per player in
-                // the scene.
-                if (StartOfRound.Instance == null || __instance == null || !__instance.IsOwner) return;
+                // The owner guard runs gibs and sync once per frame instead of once per player or
+                // unused slot in the scene.
+                if (StartOfRound.Instance == null || __instance == null || !__instance.IsOwner || !__instance.isPlayerControlled && !__instance.isPlayerDead) return;
                 UpdateGibs();
                 // Networking is only registered once a body exists. ClearAll resets the flag.
                 if (Bodies.Count == 0) return;

@@ -106,6 +106,6 @@ public class RagdollTests
         body.isInShip = false;
         Engine.Step();
         Vector3 away = shin.position - walker.transform.position;
-        Assert.True(Vector3.Dot(shin.velocity, new Vector3(away.x, 0f, away.z)) > 0f);
+        Assert.Equal(4.2f * 0.02f, Vector3.Dot(shin.velocity, new Vector3(away.x, 0f, away.z).normalized), 4);
     }
 }

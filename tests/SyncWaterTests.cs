@@ -144,7 +144,7 @@ public class SyncWaterTests
         foreach (var p in pieces) { p.position = new Vector3(-6f, 1f, 0f); p.velocity = Vector3.zero; }
         Engine.Step();
         Assert.All(pieces, p => Assert.False(p.useGravity));
-        Assert.All(pieces, p => Assert.True(p.velocity.y > 0f));
+        Assert.All(pieces, p => Assert.Equal(-Physics.gravity.y * 1.35f * 0.02f, p.velocity.y, 4));
 
         Rigidbody piece = pieces[0];
         piece.position = new Vector3(30f, 0.2f, 0f); piece.velocity = Vector3.zero;
