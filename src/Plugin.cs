@@ -259,6 +259,13 @@ namespace BloodVFXTweaks
             return n.Contains("gib") || n.Contains("gore") || n.Contains("flesh") || n.Contains("burst") ||
                    n.Contains("crunch") || n.Contains("rip") || n.Contains("tear");
         }
+
+        // The local player's object, dead or alive. A host also owns the unused slots, which are
+        // neither controlled nor dead.
+        private static bool IsLocalPlayer(PlayerControllerB p)
+        {
+            return p.IsOwner && (p.isPlayerControlled || p.isPlayerDead);
+        }
         /// <summary>
         /// A false prefix result skips the original call. Gore clips are silenced unless a
         /// gore-allowed death happened in the last 1.5 s, and a null clip plays as normal.
@@ -523,7 +530,7 @@ namespace BloodVFXTweaks
             {
                 // Same owner guard as TickKick, so drops advance once per frame rather than once
                 // per player or unused slot.
-                if (__instance == null || !__instance.IsOwner || !__instance.isPlayerControlled && !__instance.isPlayerDead || Pool.Count == 0) return;
+                if (__instance == null || !IsLocalPlayer(__instance) || Pool.Count == 0) return;
                 float dt = Time.deltaTime;
                 float worldTime = Time.time;
                 int mask = StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : -1;
@@ -801,9 +808,8 @@ namespace BloodVFXTweaks
             private static void TickKick(PlayerControllerB __instance)
             {
                 // LateUpdate runs for every player object. The owner check makes this body run
-                // once per frame, on the local player only: a host also owns the unused slots,
-                // which are neither controlled nor dead.
-                if (!__instance.IsOwner || !__instance.isPlayerControlled && !__instance.isPlayerDead || StartOfRound.Instance?.allPlayerScripts == null) return;
+                // once per frame, on the local player only.
+                if (!IsLocalPlayer(__instance) || StartOfRound.Instance?.allPlayerScripts == null) return;
                 // Floored so the division at 727 never uses a zero frame time.
                 float dt = Mathf.Max(Time.deltaTime, 0.001f);
                 DeadBodyInfo[] bodies = BodySyncPatch.GetCachedBodies();
@@ -1166,7 +1172,7 @@ namespace BloodVFXTweaks
             {
                 // The owner guard runs gibs and sync once per frame instead of once per player or
                 // unused slot in the scene.
-                if (StartOfRound.Instance == null || __instance == null || !__instance.IsOwner || !__instance.isPlayerControlled && !__instance.isPlayerDead) return;
+                if (StartOfRound.Instance == null || __instance == null || !IsLocalPlayer(__instance)) return;
                 UpdateGibs();
                 // Networking is only registered once a body exists. ClearAll resets the flag.
                 if (Bodies.Count == 0) return;
