@@ -249,7 +249,6 @@ namespace BloodVFXTweaks
             // starts while this flag is set.
             if (WasSinking) spawnBody = false;
             else if (swimming) spawnBody = true;
-            else if (!LastDeathAllowsGore && spawnBody) spawnBody = true;
         }
 
         private static bool IsGore(UnityEngine.Object c)
@@ -612,10 +611,9 @@ namespace BloodVFXTweaks
             {
                 BodySyncPatch.NotifyGibsSpawned();
                 var f = outcome?.GetType()?.GetField("LifetimeSeconds", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-                // The outcome may be a value type. The field is written into the boxed object, and
-                // the box is assigned back through the ref so the caller sees the change. 99999 s
-                // is roughly 27.8 hours.
-                if (f != null) { var box = outcome; f.SetValue(box, 99999f); outcome = box; }
+                // The outcome may be a value type, in which case the field is written into the box
+                // that the ref holds. 99999 s is roughly 27.8 hours.
+                if (f != null) f.SetValue(outcome, 99999f);
             }
 
             private static void NoHead(Component __instance)
@@ -737,7 +735,7 @@ namespace BloodVFXTweaks
                     else if (n.Contains("thigh") || n.Contains("leg") || n.Contains("foot") || n.Contains("calf") || n.Contains("shin")) b.legs.Add(rb);
                     else if (n.Contains("arm") || n.Contains("hand") || n.Contains("forearm")) b.arms.Add(rb);
                     
-                    rb.drag = 1.15f; rb.angularDrag = 2.5f; rb.angularDrag = 3.8f; rb.solverIterations = 12; rb.maxDepenetrationVelocity = 0.75f;
+                    rb.drag = 1.15f; rb.angularDrag = 3.8f; rb.solverIterations = 12; rb.maxDepenetrationVelocity = 0.75f;
                     rb.collisionDetectionMode = CollisionDetectionMode.ContinuousDynamic; rb.interpolation = RigidbodyInterpolation.Interpolate;
                     Vector3 extra = (n.Contains("head") || n.Contains("chest") || n.Contains("spine")) ? kick * 1.18f : ((n.Contains("foot") || n.Contains("shin") || n.Contains("calf")) ? kick * 0.55f : kick);
                     // Electrocuted bodies keep 40% of the inherited velocity and others 115%. For
@@ -802,15 +800,13 @@ namespace BloodVFXTweaks
                 }
             }
 
-            [HarmonyPatch(typeof(PlayerControllerB), "LateUpdate")]
-            [HarmonyPatch(typeof(PlayerControllerB), "LateUpdate")]
             [HarmonyPatch(typeof(PlayerControllerB), "LateUpdate"), HarmonyPostfix]
             private static void TickKick(PlayerControllerB __instance)
             {
                 // LateUpdate runs for every player object. The owner check makes this body run
                 // once per frame, on the local player only.
                 if (!IsLocalPlayer(__instance) || StartOfRound.Instance?.allPlayerScripts == null) return;
-                // Floored so the division at 727 never uses a zero frame time.
+                // Floored so the division below never uses a zero frame time.
                 float dt = Mathf.Max(Time.deltaTime, 0.001f);
                 DeadBodyInfo[] bodies = BodySyncPatch.GetCachedBodies();
 
