@@ -95,9 +95,9 @@ namespace BloodVFXTweaks
         }
 
         [HarmonyPatch(typeof(RadMechAI), "SetExplosion"), HarmonyPrefix]
-        private static void OnMech(Vector3 explosionPosition) { LastExplosionTime = Time.time; LastExplosionPos = explosionPosition; }
+        private static void OnMechExplosion(Vector3 explosionPosition) { LastExplosionTime = Time.time; LastExplosionPos = explosionPosition; }
         [HarmonyPatch(typeof(JetpackItem), "ExplodeJetpackClientRpc"), HarmonyPrefix]
-        private static void OnJet(JetpackItem __instance)
+        private static void OnJetpackExplosion(JetpackItem __instance)
         {
             LastExplosionTime = Time.time;
             if (__instance != null) LastExplosionPos = __instance.transform.position;
@@ -186,7 +186,7 @@ namespace BloodVFXTweaks
         }
 
         [HarmonyPatch(typeof(PlayerControllerB), "DamagePlayer"), HarmonyPostfix]
-        private static void OnDmg(PlayerControllerB __instance, int damageNumber, CauseOfDeath causeOfDeath)
+        private static void SplatterOnDamage(PlayerControllerB __instance, int damageNumber, CauseOfDeath causeOfDeath)
         {
             if (__instance == null || damageNumber <= 0) return;
             if (!(Time.time - LastShotgunTime < 0.35f || causeOfDeath == CauseOfDeath.Gunshots)) return;
@@ -508,7 +508,7 @@ namespace BloodVFXTweaks
             }
 
             [HarmonyPatch(typeof(PlayerControllerB), "DamagePlayer"), HarmonyPostfix]
-            private static void OnD(PlayerControllerB __instance, int damageNumber, Vector3 force, CauseOfDeath causeOfDeath)
+            private static void SprayOnDamage(PlayerControllerB __instance, int damageNumber, Vector3 force, CauseOfDeath causeOfDeath)
             {
                 // Light spray needs a shotgun blast within 0.35 s or a firing turret within 38 m.
                 if (__instance == null || __instance.isPlayerDead || damageNumber <= 0 || !IsAllowedGunOrTurret(__instance.transform.position)) return;
@@ -517,7 +517,7 @@ namespace BloodVFXTweaks
             }
 
             [HarmonyPatch(typeof(PlayerControllerB), "KillPlayer"), HarmonyPostfix]
-            private static void OnK(PlayerControllerB __instance, Vector3 bodyVelocity, CauseOfDeath causeOfDeath)
+            private static void SprayOnKill(PlayerControllerB __instance, Vector3 bodyVelocity, CauseOfDeath causeOfDeath)
             {
                 if (__instance == null || (!IsAllowedGunOrTurret(__instance.transform.position) && !LastDeathAllowsGore)) return;
                 Vector3 dir = (Time.time - LastShotgunTime < 0.35f) ? LastShotgunDir : (bodyVelocity.sqrMagnitude > 0.01f ? bodyVelocity.normalized : -__instance.transform.forward);
@@ -591,7 +591,7 @@ namespace BloodVFXTweaks
                 MethodInfo spawn = AccessTools.Method("Y4NGZCompany.Experience.BloodFX.BloodFXGibPieces:Spawn");
                 if (spawn != null) harmony.Patch(spawn, prefix: new HarmonyMethod(typeof(BloodFXInternalPatches), nameof(KeepGibs)));
                 MethodInfo headStart = AccessTools.Method("Y4NGZCompany.Experience.BloodFX.BloodFXHeadBody:Start");
-                if (headStart != null) harmony.Patch(headStart, postfix: new HarmonyMethod(typeof(BloodFXInternalPatches), nameof(NoHead)));
+                if (headStart != null) harmony.Patch(headStart, postfix: new HarmonyMethod(typeof(BloodFXInternalPatches), nameof(OnHeadStart)));
             }
 
             private static bool BlockGibs(ref object __result)
@@ -616,7 +616,7 @@ namespace BloodVFXTweaks
                 if (f != null) f.SetValue(outcome, 99999f);
             }
 
-            private static void NoHead(Component __instance)
+            private static void OnHeadStart(Component __instance)
             {
                 if (__instance == null) return;
                 // The head cannot be picked up by players or enemies.
