@@ -166,8 +166,8 @@ namespace BloodVFXTweaks
             Vector3 origin = victimPos + Vector3.up * 1.15f;
             for (int i = 0; i < 12; i++)
             {
-                Vector3 d2 = Quaternion.Euler(UnityEngine.Random.Range(-14f, 14f), UnityEngine.Random.Range(-38f, 38f), 0f) * dir;
-                if (Physics.Raycast(origin, d2, out RaycastHit hit, 6.8f, mask, QueryTriggerInteraction.Ignore))
+                Vector3 rayDir = Quaternion.Euler(UnityEngine.Random.Range(-14f, 14f), UnityEngine.Random.Range(-38f, 38f), 0f) * dir;
+                if (Physics.Raycast(origin, rayDir, out RaycastHit hit, 6.8f, mask, QueryTriggerInteraction.Ignore))
                 {
                     // Hits on players or enemies are skipped so blood lands only on the level.
                     if (hit.collider != null && (hit.collider.GetComponentInParent<PlayerControllerB>() != null || hit.collider.GetComponentInParent<EnemyAI>() != null)) continue;
@@ -191,7 +191,7 @@ namespace BloodVFXTweaks
             if (__instance == null || damageNumber <= 0) return;
             if (!(Time.time - LastShotgunTime < 0.35f || causeOfDeath == CauseOfDeath.Gunshots)) return;
             Vector3 p = __instance.transform.position;
-            Vector3 d2 = Time.time - LastShotgunTime < 0.35f ? LastShotgunDir : -__instance.transform.forward;
+            Vector3 splatterDir = Time.time - LastShotgunTime < 0.35f ? LastShotgunDir : -__instance.transform.forward;
             foreach (var n in UnityEngine.Object.FindObjectsOfType<NutcrackerEnemyAI>())
             {
                 if (n != null && !n.isEnemyDead && Vector3.Distance(n.transform.position, p) < 25f)
@@ -200,10 +200,10 @@ namespace BloodVFXTweaks
                     // The break is outside the inner if, so the first live Nutcracker within 25 m
                     // ends the search. If it is too close to give a direction, the earlier one is
                     // kept.
-                    if (v.sqrMagnitude > 0.01f) d2 = v.normalized; break;
+                    if (v.sqrMagnitude > 0.01f) splatterDir = v.normalized; break;
                 }
             }
-            SpawnShotgunWallSplatter(p, d2);
+            SpawnShotgunWallSplatter(p, splatterDir);
         }
 
         [HarmonyPatch(typeof(PlayerControllerB), "KillPlayer"), HarmonyPrefix]
@@ -223,16 +223,16 @@ namespace BloodVFXTweaks
             LastDeathWasGunshot = causeOfDeath == CauseOfDeath.Gunshots || (Time.time - LastShotgunTime < 0.35f);
             if (LastDeathWasGunshot && __instance != null)
             {
-                Vector3 d2 = Time.time - LastShotgunTime < 0.35f ? LastShotgunDir : -__instance.transform.forward;
+                Vector3 splatterDir = Time.time - LastShotgunTime < 0.35f ? LastShotgunDir : -__instance.transform.forward;
                 foreach (var n in UnityEngine.Object.FindObjectsOfType<NutcrackerEnemyAI>())
                 {
                     if (n != null && !n.isEnemyDead && Vector3.Distance(n.transform.position, p) < 25f)
                     {
                         Vector3 v = p - n.transform.position; v.y = 0f;
-                        if (v.sqrMagnitude > 0.01f) d2 = v.normalized; break;
+                        if (v.sqrMagnitude > 0.01f) splatterDir = v.normalized; break;
                     }
                 }
-                SpawnShotgunWallSplatter(p, d2);
+                SpawnShotgunWallSplatter(p, splatterDir);
             }
             bool quicksand = __instance != null && (__instance.isSinking || __instance.sinkingValue > 0.15f);
             bool swimming = __instance != null && __instance.isUnderwater && causeOfDeath == CauseOfDeath.Drowning && !quicksand;
@@ -620,7 +620,7 @@ namespace BloodVFXTweaks
             {
                 if (__instance == null) return;
                 // The head cannot be picked up by players or enemies.
-                if (__instance is GrabbableObject g2) { g2.grabbable = false; g2.grabbableToEnemies = false; }
+                if (__instance is GrabbableObject head) { head.grabbable = false; head.grabbableToEnemies = false; }
                 BodySyncPatch.RegisterHead(__instance);
                 foreach (var s in __instance.GetComponentsInChildren<ScanNodeProperties>(true)) UnityEngine.Object.Destroy(s);
                 // Layer 2 is Unity's built-in Ignore Raycast layer.
@@ -706,19 +706,19 @@ namespace BloodVFXTweaks
                 if (__instance.playerScript != null && Hist.TryGetValue(__instance.playerScript.GetInstanceID(), out Sample s) && Time.time - s.ts <= 0.45f) inherited = Vector3.ClampMagnitude(s.vel, 8.5f);
 
                 bool shot = __instance.causeOfDeath == CauseOfDeath.Gunshots;
-                bool landmine = __instance.causeOfDeath == CauseOfDeath.Blast;
+                bool blast = __instance.causeOfDeath == CauseOfDeath.Blast;
                 // The kick points backward with a random ±0.38 sideways lean.
                 Vector3 baseDir = -__instance.transform.forward + __instance.transform.right * (UnityEngine.Random.value > 0.5f ? 0.38f : -0.38f);
                 Vector3 dir = baseDir.normalized;
                 Vector3 kick;
                 if (shot) kick = dir * 5.2f + Vector3.up * 1.6f;
-                else kick = landmine ? (dir * 7.5f + Vector3.up * 3.2f) : (dir * 1.45f);
+                else kick = blast ? (dir * 7.5f + Vector3.up * 3.2f) : (dir * 1.45f);
 
                 DeathReflexType reflex;
                 // An electrocution death near bees gets the ordinary reflexes instead of
                 // twitching.
                 if (__instance.causeOfDeath == CauseOfDeath.Electrocution && !IsNearBees(__instance.transform.position)) reflex = DeathReflexType.Electrocution;
-                else if (__instance.causeOfDeath == CauseOfDeath.Gravity || landmine || inherited.magnitude > 4.2f) reflex = DeathReflexType.BraceFall;
+                else if (__instance.causeOfDeath == CauseOfDeath.Gravity || blast || inherited.magnitude > 4.2f) reflex = DeathReflexType.BraceFall;
                 else reflex = DeathReflexType.ClutchBelly;
 
                 Body b = new Body { info = __instance, dir = dir, bodyForward = __instance.transform.forward, t0 = Time.time, reflex = reflex, twitchT = Time.time + 0.25f };
